@@ -195,8 +195,8 @@ namespace FTPses
                 case "USER": //user
                     if (command_arg != null && command_arg.Length > 0 && _server.ftp_user == command_arg)
                     {
-                        SendMessage("331 User name okay, need password");
                         _userconnect = command_arg;
+                        SendMessage("331 User name okay, need password");
                     }
                     else
                     {

@@ -158,6 +158,7 @@ namespace FtpServ2Print
                 // _maxSessionNum.
                 FTPListener.Start(20);
                 FTPListener.BeginAcceptSocket(NewFTPClientArrived, null);
+                DisconectInactive.Start();
                 s += " - [Running]";
                 AddMessage("#debug FTPListener Start Successfully\n");
                 result_print = true;
@@ -982,6 +983,11 @@ namespace FtpServ2Print
             }
             //余白の取得
             RectangleF margins = pd.DefaultPageSettings.PrintableArea;
+            // Mono reports no printable area; its Bounds already leave out the page margins.
+            if (margins.IsEmpty)
+            {
+                margins = pd.DefaultPageSettings.Bounds;
+            }
 
             // 余白情報をログに吐く
             AddMessage("PrintableArea(TOP,LEFT)    :(" + margins.Top + "," + margins.Left + ")\n");
