@@ -1,0 +1,215 @@
+using System.Diagnostics;
+using System.Drawing.Imaging;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Xunit;
+
+namespace PrinterServers.Tests;
+
+/// <summary>
+/// FtpServ2Print.exe started under Mono as the README starts it (X display from xvfb-run), with its
+/// registry settings in a temporary HOME: a free port, and the home as the save folder.
+/// </summary>
+public sealed class FtpServ2PrintApp : IDisposable
+{
+    public readonly string Home = Directory.CreateTempSubdirectory("ftpserv2print").FullName;
+    public readonly int Port;
+    public readonly Process Process;
+
+    public FtpServ2PrintApp() : this("en_US.UTF-8") { }
+
+    internal FtpServ2PrintApp(string language)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var key = Path.Combine(Home, ".mono/registry/CurrentUser/software/plus/printer_server_for_plus_copyboard");
+        Directory.CreateDirectory(key);
+        File.WriteAllText(Path.Combine(key, "values.xml"),
+            $"<values><value name=\"port\" type=\"string\">{Port}</value><value name=\"savepath\" type=\"string\">{Home}</value></values>");
+
+        var configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')));
+        var exe = Path.Combine(Printed.RepositoryRoot, "src/FtpServ2Print/bin", configuration!, "net48/FtpServ2Print.exe");
+        var start = new ProcessStartInfo("mono", exe) { WorkingDirectory = Home };
+        start.Environment["HOME"] = Home;
+        start.Environment["LANG"] = start.Environment["LC_ALL"] = language;
+        Process = Process.Start(start)!;
+        for (var tick = 0; tick < 300; tick++)
+        {
+            try
+            {
+                new TcpClient("127.0.0.1", Port).Dispose();
+                return;
+            }
+            catch (SocketException)
+            {
+                Thread.Sleep(100);
+            }
+        }
+        throw new TimeoutException("FtpServ2Print does not listen on " + Port);
+    }
+
+    public void Dispose()
+    {
+        if (!Process.HasExited)
+        {
+            Process.Kill(true);
+        }
+    }
+}
+
+/// <summary>
+/// An FTP client on the control connection; Store sends a file in active mode (PORT).
+/// </summary>
+sealed class FtpClient : IDisposable
+{
+    readonly TcpClient _client;
+    readonly StreamReader _reader;
+    public readonly string? Greeting;
+
+    public FtpClient(int port, int timeoutSeconds = 20)
+    {
+        _client = new TcpClient("127.0.0.1", port) { ReceiveTimeout = timeoutSeconds * 1000 };
+        _reader = new StreamReader(_client.GetStream(), Encoding.ASCII);
+        Greeting = Read();
+    }
+
+    /// <summary>The next reply line; null once the server has closed the connection.</summary>
+    public string? Read()
+    {
+        try
+        {
+            return _reader.ReadLine();
+        }
+        catch (IOException)
+        {
+            return null;
+        }
+    }
+
+    public string? Send(string command)
+    {
+        _client.GetStream().Write(Encoding.ASCII.GetBytes(command + "\r\n"));
+        return Read();
+    }
+
+    public string? Store(string name, byte[] content)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        try
+        {
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            Assert.StartsWith("200", Send($"PORT 127,0,0,1,{port >> 8},{port & 255}"));
+            Assert.StartsWith("200", Send("TYPE I"));
+            var reply = Send("STOR " + name);
+            if (reply?.StartsWith("150") != true)
+            {
+                return reply;
+            }
+            using (var data = listener.AcceptTcpClient())
+            {
+                data.GetStream().Write(content);
+            }
+            return Read();
+        }
+        finally
+        {
+            listener.Stop();
+        }
+    }
+
+    public static FtpClient LoggedIn(int port)
+    {
+        var ftp = new FtpClient(port);
+        Assert.StartsWith("331", ftp.Send("USER admin"));
+        Assert.StartsWith("230", ftp.Send("PASS pass"));
+        return ftp;
+    }
+
+    public void Dispose() => _client.Dispose();
+}
+
+public class FtpServ2PrintTests(FtpServ2PrintApp app) : IClassFixture<FtpServ2PrintApp>
+{
+    static readonly byte[] Jpeg = Printed.Picture(ImageFormat.Jpeg);
+
+    [Fact]
+    public void GreetsOnTheSavedPort()
+    {
+        using var ftp = new FtpClient(app.Port);
+        Assert.StartsWith("220", ftp.Greeting);
+    }
+
+    [Fact]
+    public async Task UploadedJpegIsPrintedInTheOrientationOfItsName()
+    {
+        using var ftp = FtpClient.LoggedIn(app.Port);
+
+        var before = Printed.Files();
+        Assert.StartsWith("226", ftp.Store("a_b_A4_2_C01.jpg", Jpeg));
+        var portrait = Printed.PageSize(Assert.Single(await Printed.NewAsync(before)));
+        Assert.True(portrait.Width < portrait.Height);
+
+        before = Printed.Files();
+        Assert.StartsWith("226", ftp.Store("photo.jpg", Jpeg));
+        var landscape = Printed.PageSize(Assert.Single(await Printed.NewAsync(before)));
+        Assert.True(landscape.Width > landscape.Height);
+        Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(app.Home)!, Path.GetFileName(app.Home) + "*.jpg"));
+    }
+
+    [Fact]
+    public async Task RefusesCommandsOutOfTurnAndFilesItCannotPrint()
+    {
+        using var ftp = new FtpClient(app.Port);
+        Assert.StartsWith("530", ftp.Send("TYPE I"));
+        Assert.StartsWith("503", ftp.Send("PASS pass"));
+        Assert.StartsWith("530", ftp.Send("USER nobody"));
+        Assert.StartsWith("331", ftp.Send("USER admin"));
+        Assert.StartsWith("530", ftp.Send("PASS wrong"));
+        Assert.StartsWith("230", ftp.Send("PASS pass"));
+        Assert.StartsWith("500", ftp.Send("LIST"));
+        Assert.StartsWith("550", ftp.Send("PORT 127,0,0,1,4"));
+        Assert.StartsWith("550", ftp.Send("CWD missing"));
+
+        var before = Printed.Files();
+        Assert.StartsWith("426", ftp.Store("a_b_A4_1_C01.png", Jpeg));
+        Assert.Empty(await Printed.NewAsync(before, seconds: 3));
+    }
+}
+
+public class FtpSessionTests(FtpServ2PrintApp app) : IClassFixture<FtpServ2PrintApp>
+{
+    [Fact]
+    public void FourthSessionIsGreetedAndClosed()
+    {
+        var sessions = new List<FtpClient>();
+        for (var i = 0; i < 3; i++)
+        {
+            sessions.Add(new FtpClient(app.Port));
+            Thread.Sleep(300);
+        }
+        using (var fourth = new FtpClient(app.Port))
+        {
+            Assert.StartsWith("220", fourth.Greeting);
+            Assert.Null(fourth.Read());
+        }
+        foreach (var session in sessions)
+        {
+            Assert.StartsWith("331", session.Send("USER admin"));
+            session.Dispose();
+        }
+    }
+
+    [Fact]
+    public void SessionIdleForMoreThan30SecondsIsClosed()
+    {
+        using var ftp = new FtpClient(app.Port, timeoutSeconds: 90);
+        Assert.StartsWith("331", ftp.Send("USER admin"));
+        var idle = Stopwatch.StartNew();
+        Assert.Null(ftp.Read());
+        Assert.InRange(idle.Elapsed.TotalSeconds, 30, 65);
+    }
+}
