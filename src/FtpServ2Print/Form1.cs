@@ -1290,7 +1290,8 @@ namespace FtpServ2Print
             if (e.CloseReason == CloseReason.UserClosing)
             {
                 // Form is closing by the user.
-                // Do nothing
+                // The tray icon is taken down first: Mono hangs on exit while it is still shown.
+                notifyIcon1.Visible = false;
             }
             else
             {

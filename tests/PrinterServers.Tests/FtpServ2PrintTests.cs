@@ -8,19 +8,21 @@ using Xunit;
 namespace PrinterServers.Tests;
 
 /// <summary>
-/// FtpServ2Print.exe started under Mono as the README starts it (X display from xvfb-run), with its
-/// registry settings in a temporary HOME: a free port, and the home as the save folder.
+/// FtpServ2Print.exe started under Mono as the README starts it (X display from xvfb-run, a system
+/// tray from trayer), with its registry settings in a temporary HOME: a free port, and the home as the save folder.
 /// </summary>
 public sealed class FtpServ2PrintApp : IDisposable
 {
     public readonly string Home = Directory.CreateTempSubdirectory("ftpserv2print").FullName;
     public readonly int Port;
     public readonly Process Process;
+    readonly Process _tray = Process.Start("trayer", "--edge top --align left --widthtype pixel --width 200 --heighttype pixel --height 24");
 
     public FtpServ2PrintApp() : this("en_US.UTF-8") { }
 
     internal FtpServ2PrintApp(string language)
     {
+        Thread.Sleep(1000);
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         Port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -53,9 +55,12 @@ public sealed class FtpServ2PrintApp : IDisposable
 
     public void Dispose()
     {
-        if (!Process.HasExited)
+        foreach (var process in new[] { Process, _tray })
         {
-            Process.Kill(true);
+            if (!process.HasExited)
+            {
+                process.Kill(true);
+            }
         }
     }
 }
