@@ -155,8 +155,11 @@ public class FtpServ2PrintTests(FtpServ2PrintApp app) : IClassFixture<FtpServ2Pr
 
         var before = Printed.Files();
         Assert.StartsWith("226", ftp.Store("a_b_A4_2_C01.jpg", Jpeg));
-        var portrait = Printed.PageSize(Assert.Single(await Printed.NewAsync(before)));
+        var printed = Assert.Single(await Printed.NewAsync(before));
+        var portrait = Printed.PageSize(printed);
         Assert.True(portrait.Width < portrait.Height);
+        var centre = Printed.Centre(printed);
+        Assert.True(centre.R > 200 && centre.G < 60 && centre.B < 60, "the red picture fills the page: " + centre);
 
         before = Printed.Files();
         Assert.StartsWith("226", ftp.Store("photo.jpg", Jpeg));

@@ -35,6 +35,18 @@ static class Printed
         return (document.Pages[0].Width.Point, document.Pages[0].Height.Point);
     }
 
+    /// <summary>The colour in the middle of the first page, rendered by pdftoppm.</summary>
+    public static Color Centre(string file)
+    {
+        var png = Path.GetTempFileName();
+        using (var pdftoppm = System.Diagnostics.Process.Start("pdftoppm", $"-png -r 20 -singlefile \"{file}\" {png}"))
+        {
+            pdftoppm.WaitForExit();
+        }
+        using var page = new Bitmap(png + ".png");
+        return page.GetPixel(page.Width / 2, page.Height / 2);
+    }
+
     public static byte[] Picture(ImageFormat format)
     {
         using var bitmap = new Bitmap(200, 100);
