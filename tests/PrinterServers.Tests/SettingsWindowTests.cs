@@ -30,16 +30,9 @@ public class SettingsWindowTests
     /// <summary>The id of the first shown window whose name matches, or null after the wait.</summary>
     static string? Window(string name, int seconds = 15)
     {
-        for (var tick = 0; tick < seconds * 5; tick++)
-        {
-            var found = Xdotool("search", "--onlyvisible", "--name", name);
-            if (found != "")
-            {
-                return found.Split('\n')[0];
-            }
-            Thread.Sleep(200);
-        }
-        return null;
+        var found = "";
+        WaitFor(() => (found = Xdotool("search", "--onlyvisible", "--name", name)) != "", seconds);
+        return found == "" ? null : found.Split('\n')[0];
     }
 
     static (int X, int Y) Origin(string window)
@@ -97,14 +90,11 @@ public class SettingsWindowTests
     }
 
     /// <summary>The value saved under the program's registry key, once it is the expected one.</summary>
-    static string? Saved(FtpServ2PrintApp app, string name, string expected)
+    static string Saved(FtpServ2PrintApp app, string name, string expected)
     {
         var file = Path.Combine(app.Home, ".mono/registry/CurrentUser/software/plus/printer_server_for_plus_copyboard/values.xml");
-        string? value = null;
-        for (var tick = 0; tick < 50 && value != expected; tick++, Thread.Sleep(200))
-        {
-            value = Regex.Match(File.ReadAllText(file), $"name=\"{name}\"\\s+type=\"string\">([^<]*)<").Groups[1].Value;
-        }
+        var value = "";
+        WaitFor(() => (value = Regex.Match(File.ReadAllText(file), $"name=\"{name}\"\\s+type=\"string\">([^<]*)<").Groups[1].Value) == expected, 10);
         return value;
     }
 
