@@ -14,7 +14,7 @@ namespace PrinterServers.Tests;
 public sealed class FtpServ2PrintApp : IDisposable
 {
     public readonly string Home = Directory.CreateTempSubdirectory("ftpserv2print").FullName;
-    public readonly int Port;
+    public readonly int Port = RegisterServer.FreePort();
     public readonly Process Process;
     readonly Process _tray = Process.Start("trayer", "--edge top --align left --widthtype pixel --width 200 --heighttype pixel --height 24");
 
@@ -23,10 +23,6 @@ public sealed class FtpServ2PrintApp : IDisposable
     internal FtpServ2PrintApp(string language)
     {
         Thread.Sleep(1000);
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
         var key = Path.Combine(Home, ".mono/registry/CurrentUser/software/plus/printer_server_for_plus_copyboard");
         Directory.CreateDirectory(key);
         File.WriteAllText(Path.Combine(key, "values.xml"),
