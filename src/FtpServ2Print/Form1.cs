@@ -24,6 +24,8 @@ namespace FtpServ2Print
     {
         private TcpListener FTPListener;
         private List<FTPSession> FTPClients;
+        // NewFTPClientArrived, RemoveClient and Session_Elapsed run on pool and timer threads.
+        private readonly object _clientsLock = new object();
         private int _maxSessionNum = 3;
         private int _maxInactiveTime, _sessionNum;
         private System.Timers.Timer DisconectInactive;
@@ -198,63 +200,72 @@ namespace FtpServ2Print
         /// </summary>
         private void NewFTPClientArrived(IAsyncResult arg)
         {
-            // Above _maxSessionNum the connection is still accepted and wrapped in an FTPSession,
-            // then disconnected at once.
-            if (_sessionNum < _maxSessionNum)
+            lock (_clientsLock)
             {
-                try
+                // Above _maxSessionNum the connection is still accepted and wrapped in an FTPSession,
+                // then disconnected at once.
+                if (_sessionNum < _maxSessionNum)
                 {
-                    FTPClients.Add(new FTPSession(FTPListener.EndAcceptSocket(arg), this, "/"));
-                    FTPListener.BeginAcceptSocket(NewFTPClientArrived, null);
-                    // If EndAcceptSocket throws, nothing is added or counted.
-                    _sessionNum++;
+                    try
+                    {
+                        FTPClients.Add(new FTPSession(FTPListener.EndAcceptSocket(arg), this, "/"));
+                        FTPListener.BeginAcceptSocket(NewFTPClientArrived, null);
+                        // If EndAcceptSocket throws, nothing is added or counted.
+                        _sessionNum++;
+                    }
+                    catch { /* EndAccept will throw an error when socket get closed */ };
                 }
-                catch { /* EndAccept will throw an error when socket get closed */ };
-            }
-            else
-            {
-                try
+                else
                 {
-                    FTPSession s = new FTPSession(FTPListener.EndAcceptSocket(arg), this, "/");
-                    FTPListener.BeginAcceptSocket(NewFTPClientArrived, null);
-                    s.Disconnect();
+                    try
+                    {
+                        FTPSession s = new FTPSession(FTPListener.EndAcceptSocket(arg), this, "/");
+                        FTPListener.BeginAcceptSocket(NewFTPClientArrived, null);
+                        s.Disconnect();
+                    }
+                    catch { /* EndAccept will throw an error when socket get closed */ };
                 }
-                catch { /* EndAccept will throw an error when socket get closed */ };
             }
         }
 
         internal void RemoveClient(FTPSession s)
         {
-            // The count drops only when the session was in the list, so removing the same session
-            // twice leaves _sessionNum unchanged.
-            bool r = FTPClients.Remove(s);
-            AddMessage("#debug FTPClient REMOVE"+ r + "\n");
-            if (r == true)
+            lock (_clientsLock)
             {
-                _sessionNum = _sessionNum - 1;
+                // The count drops only when the session was in the list, so removing the same session
+                // twice leaves _sessionNum unchanged.
+                bool r = FTPClients.Remove(s);
+                AddMessage("#debug FTPClient REMOVE"+ r + "\n");
+                if (r == true)
+                {
+                    _sessionNum = _sessionNum - 1;
+                }
+                AddMessage("#debug FTPClient _sessionNum:" + _sessionNum + "\n");
             }
-            AddMessage("#debug FTPClient _sessionNum:" + _sessionNum + "\n");
         }
 
         private void Session_Elapsed(object sender, ElapsedEventArgs e)
         {
-            // Inactive sessions are gathered first and removed in a second loop, because removing
-            // from FTPClients while enumerating it throws InvalidOperationException.
-            List<FTPSession> tmp = new List<FTPSession>();            
-            // get the sessions that have been inactive since _maxInactiveTime
-            foreach (FTPSession s in FTPClients)
+            lock (_clientsLock)
             {
-                TimeSpan ts = DateTime.Now - s.LastCommandTime;
-                // The limit is strictly more than 30 seconds since LastCommandTime; at exactly 30
-                // the session stays.
-                if (ts.TotalSeconds > _maxInactiveTime)
-                    tmp.Add(s);
-            }
-            // disconnect all inactive sessions and remove them from list
-            foreach (FTPSession s in tmp)
-            {
-                s.Disconnect();
-                FTPClients.Remove(s);
+                // Inactive sessions are gathered first and removed in a second loop, because removing
+                // from FTPClients while enumerating it throws InvalidOperationException.
+                List<FTPSession> tmp = new List<FTPSession>();            
+                // get the sessions that have been inactive since _maxInactiveTime
+                foreach (FTPSession s in FTPClients)
+                {
+                    TimeSpan ts = DateTime.Now - s.LastCommandTime;
+                    // The limit is strictly more than 30 seconds since LastCommandTime; at exactly 30
+                    // the session stays.
+                    if (ts.TotalSeconds > _maxInactiveTime)
+                        tmp.Add(s);
+                }
+                // disconnect all inactive sessions and remove them from list
+                foreach (FTPSession s in tmp)
+                {
+                    s.Disconnect();
+                    FTPClients.Remove(s);
+                }
             }
         }
 
