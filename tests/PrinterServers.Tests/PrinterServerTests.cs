@@ -27,6 +27,8 @@ sealed class PrinterServerApp(int registerPort, bool spoolerActive = false) : We
         builder.UseSetting("SpoolerSettings:Active", spoolerActive.ToString());
         builder.UseSetting("SpoolerSettings:IntervallInSeconds", "1");
         builder.UseSetting("SpoolerSettings:AmountOfRetry", "2");
+        builder.UseSetting("PrintSettings:LabellingPageWidthInMM", "62");
+        builder.UseSetting("PrintSettings:LabellingPageHeightInMM", "29");
     }
 
     /// <summary>Writes the WMI repository that the System.Management stand-in reads.</summary>
@@ -173,8 +175,8 @@ public class PrinterServerTests
 
         await server.SendAsync("printer", RegisterServer.Message("PDF", Printed.Picture(ImageFormat.Png)));
         var label = Printed.PageSize(Assert.Single(await Printed.NewAsync(before)));
-        Assert.Equal(126, label.Width, 1.0);
-        Assert.Equal(59, label.Height, 1.0);
+        Assert.Equal(62 * 72 / 25.4, label.Width, 1.0);
+        Assert.Equal(29 * 72 / 25.4, label.Height, 1.0);
     }
 
     [Fact]

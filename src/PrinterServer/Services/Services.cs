@@ -19,7 +19,7 @@ public class PrinterService
     private readonly ILogger<PrinterService> _logger;
     private readonly int _labellingPageWidth;
     private readonly int _labellingPageHeight;
-    private readonly float _fromMillimeterToPoints = 2.83465F;
+    private readonly float _fromMillimeterToHundredthsOfAnInch = 100 / 25.4F;
     
     public PrinterService(IOptions<PrintSettings> printerSettings, ILogger<PrinterService> logger)
     {
@@ -27,8 +27,8 @@ public class PrinterService
         _logger = logger;
         _semaphore = new SemaphoreSlim(1);
 
-        _labellingPageHeight = (int)(_printerSettings.LabellingPageHeightInMM * _fromMillimeterToPoints);
-        _labellingPageWidth = (int)(_printerSettings.LabellingPageWidthInMM * _fromMillimeterToPoints);
+        _labellingPageHeight = (int)(_printerSettings.LabellingPageHeightInMM * _fromMillimeterToHundredthsOfAnInch);
+        _labellingPageWidth = (int)(_printerSettings.LabellingPageWidthInMM * _fromMillimeterToHundredthsOfAnInch);
     }
 
     private string? ResolveDocumentPath(string documentName)
