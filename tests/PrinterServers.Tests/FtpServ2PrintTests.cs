@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Drawing.Imaging;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Text;
 using Xunit;
 
@@ -16,13 +17,45 @@ public sealed class FtpServ2PrintApp : IDisposable
     public readonly string Home = Directory.CreateTempSubdirectory("ftpserv2print").FullName;
     public readonly int Port = RegisterServer.FreePort();
     public readonly Process Process;
-    readonly Process _tray = Process.Start("trayer", "--edge top --align left --widthtype pixel --width 200 --heighttype pixel --height 24");
+    readonly Process _tray;
+
+    [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(string? name);
+    [DllImport("libX11.so.6")] static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
+    [DllImport("libX11.so.6")] static extern IntPtr XGetSelectionOwner(IntPtr display, IntPtr selection);
+
+    /// <summary>
+    /// One connection to the X display for the whole run: whenever its last client goes, the X server
+    /// resets and for a moment refuses the next one, such as a new trayer.
+    /// </summary>
+    static readonly IntPtr Display = OpenDisplay();
+
+    static IntPtr OpenDisplay()
+    {
+        var display = IntPtr.Zero;
+        SettingsWindowTests.WaitFor(() => (display = XOpenDisplay(null)) != IntPtr.Zero);
+        return display;
+    }
+
+    /// <summary>Whether a system tray runs on the X display: one tray at a time owns its selection; a second one shows an empty panel.</summary>
+    static bool TrayRuns() =>
+        Display != IntPtr.Zero && XGetSelectionOwner(Display, XInternAtom(Display, "_NET_SYSTEM_TRAY_S0", false)) != IntPtr.Zero;
 
     public FtpServ2PrintApp() : this("en_US.UTF-8") { }
 
     internal FtpServ2PrintApp(string language)
     {
-        Thread.Sleep(1000);
+        // Mono docks the icon only in a tray that is up when the program starts, and a second trayer
+        // does not take the tray from a first, so the tray of an earlier start must be gone and the new one up.
+        if (!SettingsWindowTests.WaitFor(() => !TrayRuns()))
+        {
+            throw new TimeoutException("the system tray of an earlier start is still there");
+        }
+        _tray = Process.Start("trayer", "--edge top --align left --widthtype pixel --width 200 --heighttype pixel --height 24");
+        if (!SettingsWindowTests.WaitFor(TrayRuns))
+        {
+            Dispose();
+            throw new TimeoutException("trayer does not take the system tray");
+        }
         var key = Path.Combine(Home, ".mono/registry/CurrentUser/software/plus/printer_server_for_plus_copyboard");
         Directory.CreateDirectory(key);
         File.WriteAllText(Path.Combine(key, "values.xml"),
@@ -34,6 +67,10 @@ public sealed class FtpServ2PrintApp : IDisposable
         start.Environment["HOME"] = Home;
         start.Environment["LANG"] = start.Environment["LC_ALL"] = language;
         Process = Process.Start(start)!;
+        // Mono makes the window's controls only after it shows the window. A client that comes before
+        // the log box (an X window named by its text, "#debug ...") is made has the program write that
+        // log from a pool thread while the box is being made, which can end the program.
+        SettingsWindowTests.WaitFor(() => SettingsWindowTests.Xdotool("search", "--onlyvisible", "--name", "^#debug") != "", 30);
         for (var tick = 0; tick < 300; tick++)
         {
             try
@@ -46,6 +83,7 @@ public sealed class FtpServ2PrintApp : IDisposable
                 Thread.Sleep(100);
             }
         }
+        Dispose();
         throw new TimeoutException("FtpServ2Print does not listen on " + Port);
     }
 
@@ -53,9 +91,10 @@ public sealed class FtpServ2PrintApp : IDisposable
     {
         foreach (var process in new[] { Process, _tray })
         {
-            if (!process.HasExited)
+            if (process != null && !process.HasExited)
             {
                 process.Kill(true);
+                process.WaitForExit();
             }
         }
     }

@@ -14,7 +14,7 @@ public class SettingsWindowTests
     static readonly (int X, int Y) TrayIcon = (13, 12), Port = (172, 67), UserName = (207, 93), Password = (207, 119),
         Setup = (333, 215), Cancel = (414, 215), PortEnd = (202, 67), UserNameEnd = (274, 93);
 
-    static string Xdotool(params object[] arguments)
+    internal static string Xdotool(params object[] arguments)
     {
         var start = new ProcessStartInfo("xdotool") { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var argument in arguments)
@@ -55,7 +55,7 @@ public class SettingsWindowTests
         return Regex.Match(process.StandardOutput.ReadToEnd(), "#[0-9A-F]{6}").Value;
     }
 
-    static bool WaitFor(Func<bool> condition, int seconds = 15)
+    internal static bool WaitFor(Func<bool> condition, int seconds = 15)
     {
         for (var tick = 0; tick < seconds * 5 && !condition(); tick++)
         {
@@ -77,7 +77,12 @@ public class SettingsWindowTests
     static FtpServ2PrintApp Start(string language = "en_US.UTF-8")
     {
         var app = new FtpServ2PrintApp(language);
-        Assert.True(WaitFor(() => Pixel(TrayIcon) == "#808080"));
+        if (!WaitFor(() => Pixel(TrayIcon) == "#808080"))
+        {
+            // A tray left running would keep every later start from docking its icon.
+            app.Dispose();
+            Assert.Fail("the tray icon does not show");
+        }
         return app;
     }
 
