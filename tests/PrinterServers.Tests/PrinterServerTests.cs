@@ -242,17 +242,20 @@ public class PrinterServerTests
         var before = Printed.Files();
         _ = app.Services;
 
+        // The spooler once the job is deleted: waiting for all of it, not just for the job to be gone,
+        // keeps the next failure from being written while the stand-in is still writing.
+        const string deleted = "{\"Win32_PrintJob\":[]}";
         for (var failure = 0; failure < 3; failure++)
         {
             if (failure > 0)
             {
                 File.WriteAllText(spooler, JsonSerializer.Serialize(failed));
             }
-            for (var tick = 0; tick < 100 && File.ReadAllText(spooler).Contains("kassa-R1"); tick++)
+            for (var tick = 0; tick < 100 && File.ReadAllText(spooler) != deleted; tick++)
             {
                 await Task.Delay(100);
             }
-            Assert.DoesNotContain("kassa-R1", File.ReadAllText(spooler));
+            Assert.Equal(deleted, File.ReadAllText(spooler));
         }
         var reprints = (await Printed.NewAsync(before, count: 3, seconds: 10)).Where(f => Path.GetFileName(f).StartsWith("kassa-R1"));
         Assert.Equal(2, reprints.Count());
