@@ -91,8 +91,8 @@ namespace FTPses
 		//stop session
 		internal void Disconnect() 
 		{
-			// Close if client socket connected
-			if (_clientsocket != null && _clientsocket.Connected )
+			// Close client socket, connected or not
+			if (_clientsocket != null)
 			{
 				_clientsocket.Close( );
 			}
@@ -106,7 +106,7 @@ namespace FTPses
 			DataListener = null;
 
 			//close data channel
-			if (_datasocket != null && _datasocket.Connected)
+			if (_datasocket != null)
 			{
 				_datasocket.Close();
 			}
@@ -143,6 +143,9 @@ namespace FTPses
                 return;
             }
 
+			//get received text
+            string szCommand = Encoding.ASCII.GetString(_portBuffer, 0, read);
+
             try
             {
                 //try to continue receiving        
@@ -156,10 +159,6 @@ namespace FTPses
             //update last command time
             _lastcmdtime = System.DateTime.Now;
 
-			//get received text
-            string szCommand = Encoding.ASCII.GetString(_portBuffer, 0, read);
-			
-			
 			//parse command from text
 			string line = szCommand.TrimStart(new char[]{' '});
 			string command = null;
@@ -324,7 +323,7 @@ namespace FTPses
 
 		private void TYPE(string command_arg)
 		{
-			string type = command_arg.Trim().ToUpper();
+			string type = (command_arg ?? "").Trim().ToUpper();
 			if(type == "A" || type == "I")
 			{
 				SendMessage("200 Command okay. Type " + type + " Accepted");
@@ -337,8 +336,9 @@ namespace FTPses
 
 		private void PORT(string command_arg)
 		{
-			string[] para = command_arg.Split(new char[] { ',' });
-			if(para.Length != 6)
+			string[] para = (command_arg ?? "").Split(new char[] { ',' });
+			byte port_high, port_low;
+			if(para.Length != 6 || !byte.TryParse(para[4], out port_high) || !byte.TryParse(para[5], out port_low))
 			{
 				SendMessage("550 Requested action not taken. Invalid arguments");
 				return;
@@ -348,7 +348,7 @@ namespace FTPses
 			string host = para[0] + "." + para[1] + "." + para[2] + "." + para[3];
 
 			//Port
-			int port = (Convert.ToInt32(para[4]) << 8 | Convert.ToInt32(para[5]) );
+			int port = (port_high << 8 | port_low);
 
 
 			_server.AddMessage("#debug PORT ClientIP:" + host + "\n");
@@ -362,7 +362,21 @@ namespace FTPses
 			if (!IPAddress.TryParse(host , out testIPAddr[0]))
 			{
 				//Its not an IP address its a DNS address, so get the iP address for this DNS
-				testIPAddr[0] = Dns.GetHostEntry(host).AddressList[0];
+				try
+				{
+					testIPAddr[0] = Dns.GetHostEntry(host).AddressList[0];
+				}
+				catch
+				{
+					SendMessage("550 Requested action not taken. Invalid arguments");
+					return;
+				}
+			}
+
+			if (!testIPAddr[0].Equals(((IPEndPoint)_clientsocket.RemoteEndPoint).Address))
+			{
+				SendMessage("550 Requested action not taken. Data connection only to the client's own address");
+				return;
 			}
 
 			 ClientEndPoints = new IPEndPoint[testIPAddr.Length];
@@ -416,7 +430,13 @@ namespace FTPses
 
 			//receive file datas
 			_datasocket = GetDataSocket();
-			if(_datasocket == null) return;
+			if(_datasocket == null)
+			{
+				stream.Close();
+				File.Delete(fullFilePath);
+				SendMessage("425 Can't open data connection.");
+				return;
+			}
 			try
 			{
 				int read = 0;
@@ -443,6 +463,7 @@ namespace FTPses
 
                                 stream.Close();
                                 File.Delete(fullFilePath);
+                                SendMessage("552 Requested file action aborted. Exceeded storage allocation");
                                 return;
                             }
                             stream.Write(buffer, 0, read);
@@ -487,6 +508,12 @@ namespace FTPses
 			catch
 			{
 				stream.Close();
+				if (_datasocket != null)
+				{
+					_datasocket.Close();
+					_datasocket = null;
+				}
+				File.Delete(fullFilePath);
 				SendMessage("426 Connection closed; transfer aborted");
 			}
 		}
@@ -573,6 +600,10 @@ namespace FTPses
             }
             catch
             {
+                if (retSocket != null)
+                {
+                    retSocket.Close();
+                }
                 return null;
             }
             finally

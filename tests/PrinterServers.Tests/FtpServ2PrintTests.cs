@@ -216,10 +216,19 @@ public class FtpServ2PrintTests(FtpServ2PrintApp app) : IClassFixture<FtpServ2Pr
         Assert.StartsWith("500", ftp.Send("LIST"));
         Assert.StartsWith("550", ftp.Send("PORT 127,0,0,1,4"));
         Assert.StartsWith("550", ftp.Send("CWD missing"));
+        Assert.StartsWith("500", ftp.Send("TYPE"));
+        Assert.StartsWith("550", ftp.Send("PORT"));
+        Assert.StartsWith("550", ftp.Send("PORT 127,0,0,1,x,1"));
+        Assert.StartsWith("550", ftp.Send("PORT 127,0,0,1,256,1"));
+        Assert.StartsWith("550", ftp.Send("PORT 192,0,2,1,4,1"));
+        Assert.StartsWith("150", ftp.Send("STOR a_b_A4_1_C01.jpg"));
+        Assert.StartsWith("425", ftp.Read());
 
         var before = Printed.Files();
         Assert.StartsWith("426", ftp.Store("a_b_A4_1_C01.png", Jpeg));
+        Assert.StartsWith("552", ftp.Store("big.jpg", new byte[4000001]));
         Assert.Empty(await Printed.NewAsync(before, seconds: 3));
+        Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(app.Home)!, Path.GetFileName(app.Home) + "*.jpg"));
     }
 }
 
