@@ -731,12 +731,12 @@ namespace FtpServ2Print
                         case "IllegalPass":
                             reader.Read();
                             AddMessage("#debug reader.Value:" + reader.Value + "\n");
-                            warning_illegal_username = reader.Value;
+                            warning_illegal_password = reader.Value;
                             break;
                         case "IllegalUser":
                             reader.Read();
                             AddMessage("#debug reader.Value:" + reader.Value + "\n");
-                            warning_illegal_password = reader.Value;
+                            warning_illegal_username = reader.Value;
                             break;
                         case "IllegalPort":
                             reader.Read();
@@ -755,6 +755,7 @@ namespace FtpServ2Print
                     }
                 }
             }
+            reader.Close();
         }
 
 
@@ -1164,6 +1165,7 @@ namespace FtpServ2Print
 
         private void test_button_print_Click(object sender, EventArgs e)
         {
+            filepath_to_print = test_textBox_imagefile.Text;
             PrintByFromsetting();
         }
 
@@ -1296,11 +1298,11 @@ namespace FtpServ2Print
             // Unsaved edits are discarded by reloading the stored values before the form hides.
             LoadSetting();
             this.Visible = false;
-            // Only a close with reason UserClosing goes ahead. For any other reason the close is
-            // cancelled and the form stays hidden in the tray.
-            if (e.CloseReason == CloseReason.UserClosing)
+            // Only a close by the user or by Windows shutting down goes ahead. For any other reason
+            // the close is cancelled and the form stays hidden in the tray.
+            if (e.CloseReason == CloseReason.UserClosing || e.CloseReason == CloseReason.WindowsShutDown)
             {
-                // Form is closing by the user.
+                // Form is closing by the user or by Windows shutting down.
                 // The tray icon is taken down first: Mono hangs on exit while it is still shown.
                 notifyIcon1.Visible = false;
             }
