@@ -67,6 +67,25 @@ public class WMIServiceTests
     }
 
     [Fact]
+    public void PrintersAndJobsWithoutStatusAreListedAndFailedJobsAfterThemCleared()
+    {
+        PrinterServerApp.Spooler(new
+        {
+            Win32_Printer = new[] { new { Name = "PDF" } },
+            Win32_PrintJob = new object[]
+            {
+                new { Name = "PDF, 6", Document = "kassa-C" },
+                new { Name = "PDF, 7", Document = "kassa-D", Status = "Error", JobStatus = "Error" }
+            }
+        });
+
+        Assert.Equal(new[] { "PDF" }, _wmiService.GetPrintersCollection().Cast<string>());
+        Assert.Equal(" - ", _wmiService.GetOverview().JobStates[0].Status);
+        Assert.Equal(new[] { " 6", " 7" }, _wmiService.GetPrintJobsByPrinter("PDF").Cast<string>());
+        Assert.Equal("PDF_kassa-D", Assert.Single(_wmiService.GetErrorPrintJobs()).Id);
+    }
+
+    [Fact]
     public async Task PrintsNothingFromDiscOutsideTheDocumentFolder()
     {
         var documents = Directory.CreateTempSubdirectory("documents").FullName;

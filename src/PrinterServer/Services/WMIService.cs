@@ -54,9 +54,7 @@ namespace PrinterServer.Services
             spoolerOverview.TotalAmountOfJobs = searchPrintJobs.Count;
             foreach (ManagementObject job in searchPrintJobs)
             {
-                // Only the property lookup is null-guarded here, so a job whose Status value is
-                // null throws on ToString.
-                string status = job.Properties["Status"]?.Value.ToString();
+                string status = job.Properties["Status"]?.Value?.ToString();
 
                 string jobStatus = job.Properties["JobStatus"]?.Value?.ToString();
                 // Combined as "Status - JobStatus"; a missing JobStatus leaves a trailing " - ".
@@ -92,9 +90,7 @@ namespace PrinterServer.Services
             foreach (ManagementObject MO in pSAll)
             {
                 printers.Add(MO.Properties["Name"].Value.ToString());
-                // Status is read without a null check here, so a printer with no Status value
-                // throws and aborts the whole listing.
-                Console.WriteLine("printer " + MO.Properties["Name"].Value.ToString() + " with status " + MO.Properties["Status"].Value.ToString());
+                Console.WriteLine("printer " + MO.Properties["Name"].Value.ToString() + " with status " + MO.Properties["Status"]?.Value?.ToString());
             }
 
             return printers;
@@ -228,7 +224,7 @@ namespace PrinterServer.Services
                 string jobPrinterName = nameProp.Split(Convert.ToChar(","))[0];
                 string jobPrintId = nameProp.Split(Convert.ToChar(","))[1];
                 string document = job.Properties["Document"].Value.ToString();
-                string status = job.Properties["Status"]?.Value.ToString();
+                string status = job.Properties["Status"]?.Value?.ToString();
                 if (string.Compare(jobPrinterName, printerName, true) == 0)
                 {
                     // Ids are returned as the raw text after the comma, including its leading
@@ -254,7 +250,7 @@ namespace PrinterServer.Services
             ManagementObjectCollection pSAll = searchPrintJobs.Get();
             foreach (ManagementObject job in pSAll)
             {
-                string status = job.Properties["Status"]?.Value.ToString(); ;
+                string status = job.Properties["Status"]?.Value?.ToString(); ;
                
                 if (status != null)
                 {
