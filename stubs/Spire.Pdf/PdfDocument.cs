@@ -20,7 +20,7 @@ namespace Spire.Pdf
         public SizeF Size { get; internal set; }
     }
 
-    public class PdfDocument
+    public class PdfDocument : IDisposable
     {
         private byte[] _content = Array.Empty<byte>();
 
@@ -59,6 +59,13 @@ namespace Spire.Pdf
         public void SaveToFile(string fileName, FileFormat fileFormat)
         {
             File.WriteAllBytes(fileName, _content);
+        }
+
+        /// <summary>Lets go of the loaded bytes; nothing native is held.</summary>
+        public void Dispose()
+        {
+            _content = Array.Empty<byte>();
+            Pages.Clear();
         }
 
         /// <summary>Hands the document to the CUPS printer PrintSettings.PrinterName.</summary>

@@ -30,6 +30,7 @@ public class HobexWebsocketClientService
             await ClientWebSocket.CloseAsync(WebSocketCloseStatus.NormalClosure, "normal", CancellationToken.None);
         }
 
+        ClientWebSocket?.Dispose();
         ClientWebSocket = new ClientWebSocket();
         var url = "ws://" + _settings.BaseDomain + "/registrierkassa/ws/hobex";
         Console.WriteLine("try to connect to websocket-url " + url);

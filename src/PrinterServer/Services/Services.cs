@@ -52,7 +52,7 @@ public class PrinterService
                 return;
             }
 
-            PdfDocument pdf = new PdfDocument();
+            using PdfDocument pdf = new PdfDocument();
             pdf.LoadFromFile(filePath);
             pdf.PrintSettings.PrinterName = printerName;
             pdf.PrintSettings.DocumentName = documentName;
@@ -66,6 +66,7 @@ public class PrinterService
         catch (Exception e)
         {
             Console.WriteLine((e.Message));
+            _logger.LogError(e, "Error while printing " + documentName + " from disc at printer " + printerName);
         }
 
         _semaphore.Release();
@@ -200,7 +201,7 @@ public class PrinterService
 
         try
         {
-            PdfDocument pdf = new PdfDocument();
+            using PdfDocument pdf = new PdfDocument();
             pdf.LoadFromStream(ms);
             
             System.Drawing.SizeF pdfSize = pdf.Pages[0].Size;
@@ -248,13 +249,13 @@ public class PrinterService
 
             try
             {
-                System.Drawing.Printing.PrintDocument pd = new System.Drawing.Printing.PrintDocument();
+                using System.Drawing.Printing.PrintDocument pd = new System.Drawing.Printing.PrintDocument();
                 pd.PrinterSettings.PrinterName = printerName;
                 pd.DefaultPageSettings.PaperSize = new System.Drawing.Printing.PaperSize("custom", _labellingPageWidth, _labellingPageHeight);
                 pd.PrinterSettings.DefaultPageSettings.PaperSize = pd.DefaultPageSettings.PaperSize;
                 pd.PrintPage += (sender, args) =>
                 {
-                    var newImage = System.Drawing.Image.FromStream(ms);
+                    using var newImage = System.Drawing.Image.FromStream(ms);
                     args.Graphics.DrawImage(newImage, args.PageBounds);
                 };
                 pd.Print();
@@ -294,6 +295,7 @@ public class WebsocketEscPosService
             await _clientWebSocket.CloseAsync(WebSocketCloseStatus.NormalClosure, "normal", CancellationToken.None);
         }
         
+        _clientWebSocket?.Dispose();
         _clientWebSocket = new ClientWebSocket();
         var url = "ws://" + _settings.BaseDomain + "/registrierkassa/ws/printer-escpos";
         Console.WriteLine("try to connect to websocket-url " + url);
@@ -409,32 +411,35 @@ public class WebsocketHobexService
                     {
                         case "hobex_new_purchase":
                         {
-                            using var scope = _serviceScopeFactory.CreateScope();
+                            var scope = _serviceScopeFactory.CreateScope();
                             var hobexService = scope.ServiceProvider.GetRequiredService<HobexService>();
-                            var _ = Task.Run(async () => { await hobexService.NewPurchaseAsync(parsedObject); });
+                            var _ = Task.Run(async () => { using (scope) { await hobexService.NewPurchaseAsync(parsedObject); } });
                             break;
                         }
                         case "hobex_cancel_purchase":
                         {
-                            using var scope = _serviceScopeFactory.CreateScope();
+                            var scope = _serviceScopeFactory.CreateScope();
                             var hobexService = scope.ServiceProvider.GetRequiredService<HobexService>();
-                            var _ = Task.Run(async () => { await hobexService.CancelPurchaseAsync(parsedObject); });
+                            var _ = Task.Run(async () => { using (scope) { await hobexService.CancelPurchaseAsync(parsedObject); } });
                             break;
                         }
                         case "hobex_refund_purchase":
                         {
-                            using var scope = _serviceScopeFactory.CreateScope();
+                            var scope = _serviceScopeFactory.CreateScope();
                             var hobexService = scope.ServiceProvider.GetRequiredService<HobexService>();
-                            var _ = Task.Run(async () => { await hobexService.RefundPurchaseAsync(parsedObject); });
+                            var _ = Task.Run(async () => { using (scope) { await hobexService.RefundPurchaseAsync(parsedObject); } });
                             break;
                         }
                         case "hobex_get_status":
                         {
-                            using var scope = _serviceScopeFactory.CreateScope();
+                            var scope = _serviceScopeFactory.CreateScope();
                             var hobexService = scope.ServiceProvider.GetRequiredService<HobexService>();
                             var _ = Task.Run(async () =>
                             {
-                                await hobexService.StatusAsync(parsedObject);
+                                using (scope)
+                                {
+                                    await hobexService.StatusAsync(parsedObject);
+                                }
                             });
                             break;
                         }
@@ -488,6 +493,7 @@ public class WebsocketService
             await _clientWebSocket.CloseAsync(WebSocketCloseStatus.NormalClosure, "normal", CancellationToken.None);
         }
         
+        _clientWebSocket?.Dispose();
         _clientWebSocket = new ClientWebSocket();
         var url = "ws://" + _settings.BaseDomain + "/registrierkassa/ws/printer";
         Console.WriteLine("try to connect to websocket-url " + url);
