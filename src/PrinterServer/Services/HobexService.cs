@@ -74,9 +74,16 @@ public class HobexService
             result.Message = ex.Message;
         }
 
-        await _websocketClient.SendAsync(JsonSerializer.Serialize(result, new JsonSerializerOptions
+        try
         {
-            PropertyNamingPolicy = JsonNamingPolicy.CamelCase
-        }));
+            await _websocketClient.SendAsync(JsonSerializer.Serialize(result, new JsonSerializerOptions
+            {
+                PropertyNamingPolicy = JsonNamingPolicy.CamelCase
+            }));
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "hobex " + hobexEvent.Event + " result not sent");
+        }
     }
 }
