@@ -54,7 +54,7 @@ namespace PrinterServer.Services
             spoolerOverview.TotalAmountOfJobs = searchPrintJobs.Count;
             foreach (ManagementObject job in searchPrintJobs)
             {
-                string status = job.Properties["Status"]?.Value?.ToString();
+                string status = GetStatusOrEmpty(job);
 
                 string jobStatus = job.Properties["JobStatus"]?.Value?.ToString();
                 // Combined as "Status - JobStatus"; a missing JobStatus leaves a trailing " - ".
@@ -90,7 +90,7 @@ namespace PrinterServer.Services
             foreach (ManagementObject MO in pSAll)
             {
                 printers.Add(MO.Properties["Name"].Value.ToString());
-                Console.WriteLine("printer " + MO.Properties["Name"].Value.ToString() + " with status " + MO.Properties["Status"]?.Value?.ToString());
+                Console.WriteLine("printer " + MO.Properties["Name"].Value.ToString() + " with status " + GetStatusOrEmpty(MO));
             }
 
             return printers;
@@ -224,7 +224,7 @@ namespace PrinterServer.Services
                 string jobPrinterName = nameProp.Split(Convert.ToChar(","))[0];
                 string jobPrintId = nameProp.Split(Convert.ToChar(","))[1];
                 string document = job.Properties["Document"].Value.ToString();
-                string status = job.Properties["Status"]?.Value?.ToString();
+                string status = GetStatusOrEmpty(job);
                 if (string.Compare(jobPrinterName, printerName, true) == 0)
                 {
                     // Ids are returned as the raw text after the comma, including its leading
@@ -250,7 +250,7 @@ namespace PrinterServer.Services
             ManagementObjectCollection pSAll = searchPrintJobs.Get();
             foreach (ManagementObject job in pSAll)
             {
-                string status = job.Properties["Status"]?.Value?.ToString(); ;
+                string status = GetStatusOrEmpty(job); ;
                
                 if (status != null)
                 {
