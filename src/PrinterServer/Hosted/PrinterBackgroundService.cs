@@ -28,7 +28,7 @@ namespace PrinterServer.Hosted
         {
           // Not awaited, so StartAsync returns at once and the connections are made in the
           // background.
-          Task t =   Task.Run(async () =>
+          _ = Task.Run(async () =>
             {
                 await StartServiceAsync();
             } );

@@ -38,7 +38,7 @@ public class SpoolerBackgroundService : IHostedService, IDisposable
     {
         if (_settings.Active)
         {
-            Task t = Task.Run(async () => { await StartServiceAsync(); });
+            _ = Task.Run(async () => { await StartServiceAsync(); });
             // First run is immediate, then every IntervallInSeconds; the channel is started in
             // parallel, so the first pass may write before it is ready.
             _timer = new Timer(async state => { await SpoolerManagementAsync(); }, null, TimeSpan.Zero,
@@ -76,7 +76,7 @@ public class SpoolerBackgroundService : IHostedService, IDisposable
                         _logger.LogDebug($"try to print {job.Id} again. trial {retry}");
                         // Remove then add replaces the count; this is the only writer while the
                         // run guard holds.
-                        _retryCollection.Remove(job.Id,out int oldV);
+                        _retryCollection.Remove(job.Id,out _);
                         _retryCollection.TryAdd(job.Id, retry);
                         await _channelService.WriteAsync(JsonSerializer.Serialize(job));
                     }
@@ -84,7 +84,7 @@ public class SpoolerBackgroundService : IHostedService, IDisposable
                     {
                         // Retries are used up: the counter is dropped and the job stays deleted,
                         // so a later failure of the same key starts again at trial 1.
-                        _retryCollection.Remove(job.Id, out int oldV);
+                        _retryCollection.Remove(job.Id, out _);
                       
                     }
                 }

@@ -65,7 +65,7 @@ public class PrinterService
         }
         catch (Exception e)
         {
-            Console.WriteLine((e.Message));
+            Console.WriteLine(e.Message);
             _logger.LogError(e, "Error while printing " + documentName + " from disc at printer " + printerName);
         }
 
@@ -139,7 +139,7 @@ public class PrinterService
                     clientSocket.EndConnect, ipAndPort[0], parsedPort, null);
             
                 clientSocket.Send(ms.ToArray());
-                clientSocket.Send(new byte[] { (byte)27, (byte)0x40 });
+                clientSocket.Send(new byte[] { 27, 0x40 });
             }
             
             _semaphore.Release();
@@ -147,7 +147,7 @@ public class PrinterService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error while printing to " + printerDefinitionIP_Port + " with error " + ex.Message);
-            Console.WriteLine((ex.Message));
+            Console.WriteLine(ex.Message);
             _semaphore.Release();
         }
     }
@@ -245,7 +245,7 @@ public class PrinterService
         }
         catch (Exception e)
         {
-            Console.WriteLine((e.Message));
+            Console.WriteLine(e.Message);
 
             try
             {
@@ -262,7 +262,7 @@ public class PrinterService
             }
             catch (Exception e2)
             {
-                Console.WriteLine((e2.Message));    
+                Console.WriteLine(e2.Message);    
             }
 
             _semaphore.Release();
@@ -322,8 +322,7 @@ public class WebsocketEscPosService
             do
             {
                 var buffer = new byte[2048];
-                var task = await _clientWebSocket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-                result = task;
+                result = await _clientWebSocket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
                 ms.Write(buffer, 0, result.Count);
             } while (!result.EndOfMessage);
 
@@ -385,8 +384,7 @@ public class WebsocketHobexService
             do
             {
                 var buffer = new byte[2048];
-                var task = await _websocketClient.ClientWebSocket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-                result = task;
+                result = await _websocketClient.ClientWebSocket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
                 ms.Write(buffer, 0, result.Count);
             } while (!result.EndOfMessage);
 
@@ -546,8 +544,7 @@ public class WebsocketService
             do
             {
                 var buffer = new byte[2048];
-                var task = await _clientWebSocket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-                result = task;
+                result = await _clientWebSocket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
                 ms.Write(buffer, 0, result.Count);
             } while (!result.EndOfMessage);
 

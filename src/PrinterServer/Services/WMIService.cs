@@ -136,13 +136,13 @@ namespace PrinterServer.Services
             foreach (ManagementObject job in pSAll)
             {
                 string nameProp = job.Properties["Name"].Value.ToString();
-                string jobPrinterName = nameProp.Split(Convert.ToChar(","))[0];
+                string jobPrinterName = nameProp.Split(',')[0];
                 // Printer names match case-insensitively.
                 if (string.Compare(jobPrinterName, printerName, true) == 0)
                 {
                     // Convert.ToInt32 tolerates the leading space after the comma, so " 12" parses
                     // to 12.
-                    int jobPrintId = Convert.ToInt32(nameProp.Split(Convert.ToChar(","))[1]);
+                    int jobPrintId = Convert.ToInt32(nameProp.Split(',')[1]);
                     if (jobPrintId == printJobId)
                     {
                       return job;
@@ -195,10 +195,10 @@ namespace PrinterServer.Services
             foreach (ManagementObject job in pSAll)
             {
                 string nameProp = job.Properties["Name"].Value.ToString();
-                string jobPrinterName = nameProp.Split(Convert.ToChar(","))[0];
+                string jobPrinterName = nameProp.Split(',')[0];
                 // The id is parsed for every job before the printer check, so one malformed Name
                 // aborts the search.
-                int jobPrintId = Convert.ToInt32(nameProp.Split(Convert.ToChar(","))[1]);
+                int jobPrintId = Convert.ToInt32(nameProp.Split(',')[1]);
                 string document = job.Properties["Document"].Value.ToString();
                 if (string.Compare(jobPrinterName, printerName, true) == 0 && jobPrintId == printJobID)
                 {
@@ -221,8 +221,8 @@ namespace PrinterServer.Services
             foreach (ManagementObject job in pSAll)
             {
                 string nameProp = job.Properties["Name"].Value.ToString();
-                string jobPrinterName = nameProp.Split(Convert.ToChar(","))[0];
-                string jobPrintId = nameProp.Split(Convert.ToChar(","))[1];
+                string jobPrinterName = nameProp.Split(',')[0];
+                string jobPrintId = nameProp.Split(',')[1];
                 string document = job.Properties["Document"].Value.ToString();
                 string status = GetStatusOrEmpty(job);
                 if (string.Compare(jobPrinterName, printerName, true) == 0)
@@ -250,7 +250,7 @@ namespace PrinterServer.Services
             ManagementObjectCollection pSAll = searchPrintJobs.Get();
             foreach (ManagementObject job in pSAll)
             {
-                string status = GetStatusOrEmpty(job); ;
+                string status = GetStatusOrEmpty(job);
                
                 if (status != null)
                 {
@@ -262,8 +262,8 @@ namespace PrinterServer.Services
                         {
                             if(jobStatus.Contains("Fehler") || jobStatus.Contains("Error")) {
                                 string nameProp = job.Properties["Name"].Value.ToString();
-                                string jobPrinterName = nameProp.Split(Convert.ToChar(","))[0];
-                                string jobPrintId = nameProp.Split(Convert.ToChar(","))[1];
+                                string jobPrinterName = nameProp.Split(',')[0];
+                                string jobPrintId = nameProp.Split(',')[1];
                                 string document = job.Properties["Document"].Value.ToString();
                                 // The job is deleted before it is recorded; if Delete throws, the
                                 // loop stops and earlier deletions are not returned.
@@ -297,8 +297,8 @@ namespace PrinterServer.Services
             {
                
                 string nameProp = job.Properties["Name"].Value.ToString();
-                string jobPrinterName = nameProp.Split(Convert.ToChar(","))[0];
-                string jobPrintId = nameProp.Split(Convert.ToChar(","))[1];
+                string jobPrinterName = nameProp.Split(',')[0];
+                string jobPrintId = nameProp.Split(',')[1];
                 string? document = job.Properties["Document"]?.Value.ToString();
                
                     if (string.Compare(jobPrinterName, printerName, true) == 0)
