@@ -205,11 +205,11 @@ public class PrinterService
             pdf.LoadFromStream(ms);
             
             System.Drawing.SizeF pdfSize = pdf.Pages[0].Size;
-            PdfUnitConvertor mm = new PdfUnitConvertor();
+            PdfUnitConvertor unitConvertor = new PdfUnitConvertor();
             var offset = 10.0F;
             var paperSize = new System.Drawing.Printing.PaperSize("Custom", 
-                (int)mm.ConvertUnits(pdfSize.Width + offset, PdfGraphicsUnit.Point, PdfGraphicsUnit.Pixel), 
-                (int)mm.ConvertUnits(pdfSize.Height + offset, PdfGraphicsUnit.Point, PdfGraphicsUnit.Pixel));
+                (int)unitConvertor.ConvertUnits(pdfSize.Width + offset, PdfGraphicsUnit.Point, PdfGraphicsUnit.Pixel), 
+                (int)unitConvertor.ConvertUnits(pdfSize.Height + offset, PdfGraphicsUnit.Point, PdfGraphicsUnit.Pixel));
             paperSize.RawKind = (int)System.Drawing.Printing.PaperKind.Custom;
 
             pdf.PrintSettings.PaperSize = paperSize;
@@ -470,7 +470,7 @@ public class WebsocketService
     private readonly ILogger<WebsocketService> _logger;
     private readonly PrinterHealthCheck _printerHealthCheck;
     private readonly PrinterService _printerService;
-    private readonly WMIService _wmIService;
+    private readonly WMIService _wmiService;
 
     public WebsocketService(IOptions<WebsocketSettings> options, ILogger<WebsocketService> logger,
         PrinterHealthCheck printerHealthCheck,
@@ -481,7 +481,7 @@ public class WebsocketService
         _logger = logger;
         _printerHealthCheck = printerHealthCheck;
         _printerService = printerService;
-        _wmIService = wmiService;
+        _wmiService = wmiService;
     }
 
     public async Task ConnectAsync()
@@ -506,7 +506,7 @@ public class WebsocketService
             {
                 if (_clientWebSocket.State == WebSocketState.Open)
                 {
-                    var spoolerOverview = _wmIService.GetOverview();
+                    var spoolerOverview = _wmiService.GetOverview();
 
                     var jsonString = JsonSerializer.Serialize(spoolerOverview, new JsonSerializerOptions
                     {
