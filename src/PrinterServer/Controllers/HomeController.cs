@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Mvc;
 using PrinterServer.Models;
 using PrinterServer.Services;
-using static System.Runtime.InteropServices.JavaScript.JSType;
 
 
 namespace PrinterServer.Controllers;

@@ -1,8 +1,6 @@
-using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using PrinterServer.Services;
-using System.Management;
 
 namespace PrinterServer.Hosted;
 
