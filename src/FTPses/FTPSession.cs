@@ -25,7 +25,7 @@ namespace FTPses
 		bool _authenticated;
 		IPEndPoint[] ClientEndPoints = null;            // client address to connect to for DataSocket
 
-		byte[] _portBuffer = new byte[500];
+		byte[] _commandBuffer = new byte[500];
         FtpServ2Print.Form1 _server;
 
 		internal string SessionID
@@ -84,7 +84,7 @@ namespace FTPses
 			SendMessage("220 plus_printserver_for_copyboard");             // send wellcome message
 
 			//start receiving client commands
-			ClientSocket.BeginReceive(_portBuffer,0 ,_portBuffer.Length ,SocketFlags.None ,new AsyncCallback(CommandReceived) ,null);
+			ClientSocket.BeginReceive(_commandBuffer,0 ,_commandBuffer.Length ,SocketFlags.None ,new AsyncCallback(CommandReceived) ,null);
 								   
 		}
 
@@ -115,7 +115,7 @@ namespace FTPses
 
 			_userconnect = null;
 
-            _portBuffer = null;
+            _commandBuffer = null;
 
             _server.RemoveClient(this);
 
@@ -144,12 +144,12 @@ namespace FTPses
             }
 
 			//get received text
-            string szCommand = Encoding.ASCII.GetString(_portBuffer, 0, read);
+            string szCommand = Encoding.ASCII.GetString(_commandBuffer, 0, read);
 
             try
             {
                 //try to continue receiving        
-                _clientsocket.BeginReceive(_portBuffer, 0, _portBuffer.Length, SocketFlags.None, new AsyncCallback(CommandReceived), null);
+                _clientsocket.BeginReceive(_commandBuffer, 0, _commandBuffer.Length, SocketFlags.None, new AsyncCallback(CommandReceived), null);
             }
             catch
             {

@@ -356,13 +356,13 @@ namespace FtpServ2Print
         /// </summary>
         private void SetPrinterIndexByStr(string stringValue)
         {
-            int portnum = -1;
+            int printer_index = -1;
 
 
             if (stringValue.Length > 0)
             {
-                portnum = comboBox_printer.FindStringExact(stringValue);
-                comboBox_printer.SelectedIndex = portnum;
+                printer_index = comboBox_printer.FindStringExact(stringValue);
+                comboBox_printer.SelectedIndex = printer_index;
             }
             else
             {
@@ -371,8 +371,8 @@ namespace FtpServ2Print
                 string regular_dev = lcl_pd.PrinterSettings.PrinterName;
                 if (regular_dev.Length > 0)
                 {
-                    portnum = comboBox_printer.FindStringExact(regular_dev);
-                    comboBox_printer.SelectedIndex = portnum;
+                    printer_index = comboBox_printer.FindStringExact(regular_dev);
+                    comboBox_printer.SelectedIndex = printer_index;
                 }
             }
         }
